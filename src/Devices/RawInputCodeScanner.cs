@@ -46,7 +46,8 @@ public sealed class RawInputCodeScanner : IDisposable
                 _window = registered.Task.Result;
                 if (_window == IntPtr.Zero)
                 {
-                    throw new InvalidOperationException($"扫码枪({info.DevicePath})注册原始输入失败");
+                    info = info with { Success = false, ErrorMessage = $"扫码枪({info.DevicePath})注册原始输入失败" };
+                    throw new InvalidOperationException(info.ErrorMessage);
                 }
                 _listener = listener;
             }
