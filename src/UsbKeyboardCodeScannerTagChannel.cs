@@ -100,7 +100,8 @@ public class UsbKeyboardCodeScannerTagChannel : ITagChannel, IDisposable
     {
         return new Action<string>(async (code) =>
         {
-            await channel.Writer.WriteAsync(code, ct);
+            try { await channel.Writer.WriteAsync(code, ct); }
+            catch { }
         });
     }
 

@@ -162,6 +162,8 @@ public class DriverTests
         await channel.EnsureConnectedAsync(false, default);
         Scan("one");
         Scan("two");
+        Scan("waits");
+        Scan("waits");
         await channel.EnsureConnectedAsync(false, default);
         Assert.True(channel.TryDequeueInput(out var one) && one == "one");
         await channel.EnsureConnectedAsync(true, default);
