@@ -23,11 +23,8 @@ public class UsbKeyboardCodeScannerChannelFactory : ITagChannelFactory
     public ITagChannel Create(TagChannelDescriptor descriptor)
     {
         // Throws for descriptors of any other driver.
-        var descriptAsRemoteAsync = descriptor.ToUsbKeyboardCodeScannerTagChannelDescriptor();
-        _ = descriptAsRemoteAsync.RawInputSettings;
-        var capacity = descriptAsRemoteAsync.ChannelCapacity;
-        _ = capacity;
+        var scannerDescriptor = descriptor.ToUsbKeyboardCodeScannerTagChannelDescriptor();
         var logger = _loggerFactory.CreateLogger<UsbKeyboardCodeScannerTagChannel>();
-        return new UsbKeyboardCodeScannerTagChannel(descriptAsRemoteAsync, logger);
+        return new UsbKeyboardCodeScannerTagChannel(scannerDescriptor, logger);
     }
 }
