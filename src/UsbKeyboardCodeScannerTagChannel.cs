@@ -71,8 +71,7 @@ public class UsbKeyboardCodeScannerTagChannel : ITagChannel, IDisposable
                }
            }
            var scanner = new RawInputCodeScanner();
-           var settings = this.Settings;
-           scanner.Initialize(settings.VendorId, settings.ProductId, settings.InstanceId, Timeout);
+           scanner.Initialize(Settings.VendorId, Settings.ProductId, Settings.InstanceId, Timeout);
            // The old channel is completed and replaced, so codes still buffered in it are no
            // longer handed out.
            if (_channel is not null)
