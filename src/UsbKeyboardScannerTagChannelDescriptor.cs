@@ -107,11 +107,11 @@ public static class TagChannelDescriptor_UsbKeyboardExtensions
         {
             throw new ArgumentException("通道配置的 VendorId 未空");
         }
-        if (!TryParseHex(vid, out var vender))
+        if (!TryParseHex(vid, out var vendor))
         {
             throw new ArgumentException("通道配置的 VendorId 无法解析成整数(" + vid + ")");
         }
-        return vender;
+        return vendor;
     }
 
     private static int ParseProductId(TagChannelDescriptor descriptor)
