@@ -1,6 +1,3 @@
-using Brabevik.Tags.UsbKeyboardCodeScanners.Devices;
-using Microsoft.Extensions.Logging;
-
 namespace Brabevik.Tags.UsbKeyboardCodeScanners.Devices;
 
 /// <summary>
